@@ -252,11 +252,25 @@ namespace FirestormChatMini
                 }
 
                 stream.Seek(_position, SeekOrigin.Begin);
-                using var reader = new StreamReader(stream, Encoding.UTF8, true, 1024, true);
+                var bytes = new byte[stream.Length - _position];
+                stream.ReadExactly(bytes);
+                // A character whose bytes are not all written yet is left for the next tick, so
+                // the offset stays at its first byte.
+                var end = bytes.Length;
+                var lead = end - 1;
+                while (lead > 0 && end - lead < 4 && (bytes[lead] & 0xC0) == 0x80)
+                {
+                    lead--;
+                }
+
+                if (end - lead < (bytes[lead] >= 0xF0 ? 4 : bytes[lead] >= 0xE0 ? 3 : bytes[lead] >= 0xC0 ? 2 : 1))
+                {
+                    end = lead;
+                }
+
+                using var reader = new StreamReader(new MemoryStream(bytes, 0, end), Encoding.UTF8, true, 1024, true);
                 var text = reader.ReadToEnd();
-                // ReadToEnd has consumed the stream, so this is the offset just past what was
-                // read.
-                _position = stream.Position;
+                _position += end;
 
                 // The last piece has no newline yet, so it is kept for the next tick. For example,
                 // "a\nb" shows "a" and keeps "b"; text ending in '\n' leaves it empty.
